@@ -1453,7 +1453,7 @@ namespace AndroidPlayerBuildProgram
             // Placed after all data files are queued. SetupObbFile snapshots m_ObbFiles when the
             // GUID is generated.
             nodes.AddRange(SetupObbFile());
-            nodes.AddRange(GenerateManifests.Setup(dst: m_Artifacts.Combine("Manifest"), ProjectPath, PlayerBuildConfig, AndroidConfig, AndroidManifestConfig, m_FeaturesCheckedList));
+            nodes.AddRange(GenerateManifests.Setup(artifactsPath: m_Artifacts.Combine("Manifest"), ProjectPath, PlayerBuildConfig, AndroidConfig, AndroidManifestConfig, m_FeaturesCheckedList));
 
             // When stripping, libunity.so is not copied from the variation. It is compiled, linked
             // and stripped here instead.

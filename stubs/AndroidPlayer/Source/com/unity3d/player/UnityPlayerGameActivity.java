@@ -1,0 +1,6 @@
+package com.unity3d.player;
+
+// Placeholder for the player's builtin Java source.
+public class UnityPlayerGameActivity
+{
+}

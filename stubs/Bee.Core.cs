@@ -1,0 +1,177 @@
+// Stand-in for the Bee build system's core: an action graph that records every action with its
+// inputs and outputs while the build program sets up, then runs them all, each file's producer
+// before its users. There is no incremental cache: every run rebuilds.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using NiceIO;
+
+namespace Bee.Core
+{
+    public class CSharpActionContext
+    {
+    }
+
+    public class Backend
+    {
+        private class BuildAction
+        {
+            public string Name;
+            public NPath[] Targets;
+            public List<NPath> Inputs;
+            public Action Run;
+        }
+
+        private readonly List<BuildAction> m_Actions = new List<BuildAction>();
+        private readonly Dictionary<NPath, BuildAction> m_Producers = new Dictionary<NPath, BuildAction>();
+        private readonly Dictionary<string, List<NPath>> m_Aliases = new Dictionary<string, List<NPath>>();
+        private readonly List<string> m_HashedExtensions = new List<string>();
+
+        public static Backend Current { get; set; }
+
+        public IEnumerable<NPath> AllTargets => m_Producers.Keys;
+
+        public IReadOnlyList<NPath> Alias(string alias) => m_Aliases.TryGetValue(alias, out var files) ? files : new List<NPath>();
+
+        /// <summary>
+        /// Kept for the file signature scan; with no incremental cache here it changes nothing.
+        /// </summary>
+        public void AddExtensionToBeScannedByHashInsteadOfTimeStamp(string extension)
+        {
+            m_HashedExtensions.Add(extension);
+        }
+
+        public void AddAction(string name, NPath[] targets, NPath[] inputs, Action run)
+        {
+            var action = new BuildAction { Name = name, Targets = targets, Inputs = inputs.Where(i => i != null).ToList(), Run = run };
+            foreach (var target in targets)
+            {
+                if (m_Producers.TryGetValue(target, out var other))
+                    throw new Exception($"'{target}' is produced by two actions: '{other.Name}' and '{name}'");
+                m_Producers[target] = action;
+            }
+            m_Actions.Add(action);
+        }
+
+        /// <summary>
+        /// Runs an executable. With a response file the arguments are written one a line to
+        /// "&lt;first target&gt;.rsp" and passed as "@file"; empty arguments are left out.
+        /// </summary>
+        public void AddAction(string actionName, NPath[] targetFiles, NPath[] inputs, string executable, string[] arguments, bool useResponseFile, object environment, object workingDirectory, bool allowUnexpectedOutput)
+        {
+            AddAction(actionName, targetFiles, inputs, () =>
+            {
+                var args = arguments.Where(a => !string.IsNullOrEmpty(a)).ToArray();
+                if (useResponseFile)
+                {
+                    var responseFile = new NPath(targetFiles[0] + ".rsp");
+                    responseFile.WriteAllText(string.Join("\n", args) + "\n");
+                    args = new[] { "@" + responseFile.InQuotes() };
+                }
+                foreach (var target in targetFiles)
+                    target.EnsureParentDirectoryExists();
+                var info = new ProcessStartInfo(executable.Trim('"'), string.Join(" ", args))
+                {
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                };
+                using (var process = Process.Start(info))
+                {
+                    var error = process.StandardError.ReadToEndAsync();
+                    var output = process.StandardOutput.ReadToEnd() + error.Result;
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                        throw new Exception($"Exit code {process.ExitCode}\n{output}");
+                    var missing = targetFiles.FirstOrDefault(t => !t.FileExists());
+                    if (missing != null)
+                        throw new Exception($"'{missing}' was not made\n{output}");
+                }
+            });
+        }
+
+        public void AddCSharpAction<TArgs>(string name, NPath[] targets, NPath[] inputs, Action<CSharpActionContext, TArgs> method, TArgs arguments)
+        {
+            AddAction(name, targets, inputs, () =>
+            {
+                foreach (var target in targets)
+                    target.EnsureParentDirectoryExists();
+                method(new CSharpActionContext(), arguments);
+            });
+        }
+
+        public void AddAliasDependency(string alias, NPath file)
+        {
+            if (!m_Aliases.TryGetValue(alias, out var files))
+                m_Aliases[alias] = files = new List<NPath>();
+            files.Add(file);
+        }
+
+        /// <summary>
+        /// Makes the action that produces target also wait for dependency.
+        /// </summary>
+        public void AddDependency(NPath target, NPath dependency)
+        {
+            if (!m_Producers.TryGetValue(target, out var action))
+                throw new Exception($"'{target}' has no producer to depend on '{dependency}'");
+            action.Inputs.Add(dependency);
+        }
+
+        public NPath SetupCopyFile(NPath dst, NPath src)
+        {
+            AddAction($"Copy {dst}", new[] { dst }, new[] { src }, () =>
+            {
+                dst.EnsureParentDirectoryExists();
+                File.Copy(src.ToString(), dst.ToString(), true);
+            });
+            return dst;
+        }
+
+        public NPath SetupWriteFile(NPath path, string contents)
+        {
+            AddAction($"WriteText {path}", new[] { path }, Array.Empty<NPath>(), () => path.WriteAllText(contents));
+            return path;
+        }
+
+        /// <summary>
+        /// Runs every action once, in an order where the producer of each input runs first.
+        /// A failing action throws with its name and what it printed.
+        /// </summary>
+        public void Run()
+        {
+            var done = new HashSet<BuildAction>();
+            var running = new HashSet<BuildAction>();
+            foreach (var action in m_Actions)
+                Run(action, done, running);
+        }
+
+        private void Run(BuildAction action, HashSet<BuildAction> done, HashSet<BuildAction> running)
+        {
+            if (done.Contains(action))
+                return;
+            if (!running.Add(action))
+                throw new Exception($"Action '{action.Name}' depends on its own output");
+            foreach (var input in action.Inputs)
+            {
+                if (m_Producers.TryGetValue(input, out var producer))
+                    Run(producer, done, running);
+            }
+            try
+            {
+                action.Run();
+            }
+            catch (Exception e)
+            {
+                throw new Exception($"Action '{action.Name}' failed: {e.Message}", e);
+            }
+            running.Remove(action);
+            done.Add(action);
+        }
+    }
+
+    public static class TextFile
+    {
+        public static NPath Setup(NPath path, string contents) => Backend.Current.SetupWriteFile(path, contents);
+    }
+}
