@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Unity.Android.GradleProject.Manifest;
 using Unity.Android.Types;
@@ -33,12 +34,15 @@ namespace Unity.Android.Gradle
         /// </summary>
         public static readonly string[] BuiltinNoCompress = { ".unity3d", ".ress", ".resource", ".obb", ".bundle" };
 
+        private static readonly string[] s_FirstSceneResources = { "globalgamemanagers", "globalgamemanagers.assets", "level0", "unity default resources", "data.unity3d" };
+
         /// <summary>
-        /// Whether the first scene needs the file from the APK itself.
+        /// Whether the first scene needs the file from the APK itself: the player's startup data
+        /// and the first scene, whole or as the pieces of a split file.
         /// </summary>
         public static bool IsFirstSceneResource(string dataRelativePath)
         {
-            throw new NotImplementedException();
+            return s_FirstSceneResources.Contains(Regex.Replace(dataRelativePath.Replace('\\', '/'), @"\.split\d+$", ""));
         }
     }
 
