@@ -449,12 +449,12 @@ namespace PlayerBuildProgramLibrary
         }
 
         /// <summary>
-        /// Copies each named folder of the IL2CPP installation under destination.
+        /// Copies each named folder of the IL2CPP installation to destination/IL2CPP.
         /// </summary>
         protected IEnumerable<NPath> SetupCopyIl2CppContentsForIDEProject(NPath destination, params string[] subdirectories)
         {
             return subdirectories
-                .SelectMany(d => FilesHelper.SetupCopyOfExistingFilesInDirectory(destination.Combine(d), new NPath(EditorConfig.Il2CppDir).Combine(d)))
+                .SelectMany(d => FilesHelper.SetupCopyOfExistingFilesInDirectory(destination.Combine("IL2CPP", d), new NPath(EditorConfig.Il2CppDir).Combine(d)))
                 .ToArray();
         }
     }
