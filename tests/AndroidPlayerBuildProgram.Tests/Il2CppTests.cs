@@ -1,0 +1,70 @@
+using System.IO;
+using Xunit;
+
+namespace AndroidPlayerBuildProgram.Tests
+{
+    public class Il2CppTests
+    {
+        const string kMain = "Build/ExampleGame/unityLibrary/src/main";
+
+        /// <summary>
+        /// IL2CPP input, with a real assembly (this one) in the staging area for the linker.
+        /// </summary>
+        internal static void UseIl2Cpp(ExampleRun run, bool export)
+        {
+            run.Edit("PlayerBuildConfig", json =>
+            {
+                json["UseIl2Cpp"] = true;
+                json["GenerateIdeProject"] = export;
+            });
+            run.Edit("AndroidPlayerBuildConfiguration", json => json["ScriptingImplementation"] = "IL2CPP");
+            Directory.CreateDirectory(run.PathOf("Temp/StagingArea/Data/Managed"));
+            File.Copy(typeof(Il2CppTests).Assembly.Location, run.PathOf("Temp/StagingArea/Data/Managed/Game.dll"));
+        }
+
+        [Fact]
+        public void ApkBuildsLibIl2CppForEachAbi()
+        {
+            using (var run = new ExampleRun())
+            {
+                UseIl2Cpp(run, false);
+                Assert.True(run.Start() == 0, run.Output);
+                foreach (var (abi, architecture) in new[] { ("armeabi-v7a", "ARMv7"), ("arm64-v8a", "ARM64") })
+                {
+                    Assert.Contains($"--architecture={architecture}\n", run.Read($"{kMain}/jniLibs/{abi}/libil2cpp.so"));
+                    Assert.False(run.Exists($"{kMain}/jniLibs/{abi}/libmonobdwgc-2.0.so"));
+                }
+                Assert.Equal("Game.dll\n", run.Read($"{kMain}/assets/bin/Data/Managed/Metadata/global-metadata.dat"));
+            }
+        }
+
+        [Fact]
+        public void ExportHoldsTheIl2CppProject()
+        {
+            using (var run = new ExampleRun())
+            {
+                UseIl2Cpp(run, true);
+                Assert.True(run.Start() == 0, run.Output);
+                var project = $"{kMain}/Il2CppOutputProject";
+                Assert.Equal("// Converted from Game.dll\n", run.Read($"{project}/Source/il2cppOutput/Game.cpp"));
+                Assert.Equal(new[] { "build/deploy/il2cpp", "external/README", "il2cpp_root", "libil2cpp/il2cpp-config.h", "libmono/mono-config.h" }, run.FilesUnder($"{project}/IL2CPP"));
+                Assert.True(run.Exists($"{kMain}/assets/bin/Data/Managed/Metadata/global-metadata.dat"));
+                Assert.Equal("!<arch>\n", run.Read($"{kMain}/jniStaticLibs/armeabi-v7a/baselib.a"));
+                Assert.True(run.Exists($"{kMain}/jniStaticLibs/arm64-v8a/baselib.a"));
+                Assert.False(run.Exists($"{kMain}/jniLibs/arm64-v8a/libil2cpp.so"));
+            }
+        }
+
+        [Fact]
+        public void ExportFailsOnAnArgumentForOneArchitectureOnly()
+        {
+            using (var run = new ExampleRun())
+            {
+                UseIl2Cpp(run, true);
+                run.Edit("AndroidPlayerBuildConfiguration", json => json["EnableArmv9SecurityFeatures"] = true);
+                Assert.Equal(1, run.Start());
+                Assert.Contains("IL2CPP Command Line argument \"--compiler-flags=-mbranch-protection=standard\" was not used for all architectures", run.Output);
+            }
+        }
+    }
+}
