@@ -163,22 +163,65 @@ namespace Unity.Android.Gradle
 
     public static class AndroidManifestUtils
     {
-        public static IEnumerable<string> AndroidConfigChanges => throw new NotImplementedException();
+        const string kLauncher = "android.intent.category.LAUNCHER";
 
-        public static AndroidManifestFile Parse(string xml) => throw new NotImplementedException();
+        /// <summary>
+        /// The configuration changes that the player activity handles itself.
+        /// </summary>
+        public static IEnumerable<string> AndroidConfigChanges => Enum.GetValues<ConfigChanges>().Where(c => c != ConfigChanges.Density).Select(c => Attribute<ConfigChanges>.ToXml(c));
 
-        public static string GetXmlString(AndroidManifestFile file) => throw new NotImplementedException();
+        public static AndroidManifestFile Parse(string xml) => new AndroidManifestFile(XDocument.Parse(xml));
 
-        public static bool AddLeanbackLauncherActivity(Manifest manifest) => throw new NotImplementedException();
+        public static string GetXmlString(AndroidManifestFile file) => file.Document.Declaration + Environment.NewLine + file.Document;
 
-        public static void SetChromeOSInitialLaunchSize(Manifest manifest, AndroidFullScreenMode mode, string orientation) => throw new NotImplementedException();
+        /// <summary>
+        /// Adds the LEANBACK_LAUNCHER category beside the first LAUNCHER one; false when there is none.
+        /// </summary>
+        public static bool AddLeanbackLauncherActivity(Manifest manifest)
+        {
+            var launcher = manifest.Application.ActivityList.SelectMany(a => a.IntentFilterList).SelectMany(i => i.CategoryList).FirstOrDefault(c => c.Attributes.Name.Equals(kLauncher));
+            launcher?.Element.AddAfterSelf(new XElement("category", new XAttribute(ManifestElement.Android + "name", "android.intent.category.LEANBACK_LAUNCHER")));
+            return launcher != null;
+        }
 
-        public static void SetFixedWindowSize(Activity activity, int defaultWidth, int defaultHeight, int minWidth, int minHeight) => throw new NotImplementedException();
+        /// <summary>
+        /// The meta-data that tell ChromeOS the initial window size and orientation.
+        /// </summary>
+        public static void SetChromeOSInitialLaunchSize(Manifest manifest, AndroidFullScreenMode mode, string orientation)
+        {
+            manifest.Application.AddMetaDataValue("WindowManagerPreference:FreeformWindowSize", mode == AndroidFullScreenMode.Windowed ? "tablet" : "maximize");
+            manifest.Application.AddMetaDataValue("WindowManagerPreference:FreeformWindowOrientation", orientation);
+        }
 
-        public static void AddGLESVersion(Manifest manifest, string version) => throw new NotImplementedException();
+        public static void SetFixedWindowSize(Activity activity, int defaultWidth, int defaultHeight, int minWidth, int minHeight)
+        {
+            var layout = activity.Element.Element("layout");
+            if (layout == null)
+                activity.Element.Add(layout = new XElement("layout"));
+            layout.SetAttributeValue(ManifestElement.Android + "defaultWidth", defaultWidth + "dp");
+            layout.SetAttributeValue(ManifestElement.Android + "defaultHeight", defaultHeight + "dp");
+            layout.SetAttributeValue(ManifestElement.Android + "minWidth", minWidth + "dp");
+            layout.SetAttributeValue(ManifestElement.Android + "minHeight", minHeight + "dp");
+        }
 
-        public static void AddSupportsGLTexture(Manifest manifest, string format) => throw new NotImplementedException();
+        public static void AddGLESVersion(Manifest manifest, string version)
+        {
+            var glEsVersion = ManifestElement.Android + "glEsVersion";
+            var feature = manifest.Element.Elements("uses-feature").FirstOrDefault(e => e.Attribute(glEsVersion) != null);
+            if (feature == null)
+                manifest.Element.Element("application").AddBeforeSelf(feature = new XElement("uses-feature"));
+            feature.SetAttributeValue(glEsVersion, version);
+        }
 
-        public static void EnableNotchSupport(Manifest manifest) => throw new NotImplementedException();
+        public static void AddSupportsGLTexture(Manifest manifest, string format) => manifest.Child("supports-gl-texture", format);
+
+        /// <summary>
+        /// The vendors' meta-data that let the app draw into the display cutout.
+        /// </summary>
+        public static void EnableNotchSupport(Manifest manifest)
+        {
+            manifest.Application.AddMetaDataValue("notch.config", "portrait|landscape");
+            manifest.Application.AddMetaDataValue("android.notch_support", "true");
+        }
     }
 }

@@ -754,13 +754,13 @@ namespace AndroidPlayerBuildProgram.Actions
         /// </summary>
         public static NPath[] Setup(NPath artifactsPath, NPath projectPath, PlayerBuildConfig playerConfiguration, AndroidPlayerBuildConfiguration androidConfiguration, AndroidManifestConfiguration manifestConfiguration, List<NPath> featureCheckList)
         {
-            // A full-package split means the build uses an OBB, which later adds the read-storage
+            // An OBB split means the build uses an OBB, which later adds the read-storage
             // permission.
             var arguments = new Arguments
             {
                 Configuration = manifestConfiguration,
                 Development = playerConfiguration.Development,
-                UsingObb = androidConfiguration.ApplicationSplitMode == AndroidApplicationSplitMode.FullPackage,
+                UsingObb = androidConfiguration.ApplicationSplitMode == AndroidApplicationSplitMode.Obb,
                 GradleResourcesInformation = androidConfiguration.GradleResourcesInformation,
                 LauncherManifestDiagnosticsPath = artifactsPath.Combine("LauncherManifestDiag.txt").ToString(),
                 LibraryManifestDiagnosticsPath = artifactsPath.Combine("LibraryManifestDiag.txt").ToString(),
