@@ -127,7 +127,9 @@ namespace Unity.Android.GradleProject.Manifest
 
     public class ManifestAttributes : ManifestElement
     {
-        internal ManifestAttributes(XElement element) : base(element) { }
+        internal ManifestAttributes(XElement element) : base(element)
+        {
+        }
 
         public Attribute<string> Package => new Attribute<string>(Element, "package");
         public Attribute<InstallLocation> InstallLocation => Attr<InstallLocation>("installLocation");
@@ -135,7 +137,9 @@ namespace Unity.Android.GradleProject.Manifest
 
     public class ApplicationAttributes : ManifestElement
     {
-        internal ApplicationAttributes(XElement element) : base(element) { }
+        internal ApplicationAttributes(XElement element) : base(element)
+        {
+        }
 
         public Attribute<string> Banner => Attr<string>("banner");
         public Attribute<string> RoundIcon => Attr<string>("roundIcon");
@@ -147,7 +151,9 @@ namespace Unity.Android.GradleProject.Manifest
 
     public class ActivityAttributes : ManifestElement
     {
-        internal ActivityAttributes(XElement element) : base(element) { }
+        internal ActivityAttributes(XElement element) : base(element)
+        {
+        }
 
         public Attribute<ScreenOrientation> ScreenOrientation => Attr<ScreenOrientation>("screenOrientation");
         public Attribute<LaunchMode> LaunchMode => Attr<LaunchMode>("launchMode");
@@ -161,7 +167,9 @@ namespace Unity.Android.GradleProject.Manifest
 
     public class NameValueAttributes : ManifestElement
     {
-        internal NameValueAttributes(XElement element) : base(element) { }
+        internal NameValueAttributes(XElement element) : base(element)
+        {
+        }
 
         public Attribute<string> Name => Attr<string>("name");
         public Attribute<string> Value => Attr<string>("value");
@@ -172,21 +180,27 @@ namespace Unity.Android.GradleProject.Manifest
     /// </summary>
     public class NamedElement : ManifestElement
     {
-        internal NamedElement(XElement element) : base(element) { }
+        internal NamedElement(XElement element) : base(element)
+        {
+        }
 
         public NameValueAttributes Attributes => new NameValueAttributes(Element);
     }
 
     public class IntentFilter : ManifestElement
     {
-        internal IntentFilter(XElement element) : base(element) { }
+        internal IntentFilter(XElement element) : base(element)
+        {
+        }
 
         public IEnumerable<NamedElement> CategoryList => Element.Elements("category").Select(e => new NamedElement(e));
     }
 
     public class Activity : ManifestElement
     {
-        internal Activity(XElement element) : base(element) { }
+        internal Activity(XElement element) : base(element)
+        {
+        }
 
         public ActivityAttributes Attributes => new ActivityAttributes(Element);
         public IEnumerable<NamedElement> MetaDataList => Element.Elements("meta-data").Select(e => new NamedElement(e));
@@ -195,7 +209,9 @@ namespace Unity.Android.GradleProject.Manifest
 
     public class Application : ManifestElement
     {
-        internal Application(XElement element) : base(element) { }
+        internal Application(XElement element) : base(element)
+        {
+        }
 
         public ApplicationAttributes Attributes => new ApplicationAttributes(Element);
         public IEnumerable<Activity> ActivityList => Element.Elements("activity").Select(e => new Activity(e));
@@ -205,7 +221,9 @@ namespace Unity.Android.GradleProject.Manifest
 
     public class Manifest : ManifestElement
     {
-        internal Manifest(XElement element) : base(element) { }
+        internal Manifest(XElement element) : base(element)
+        {
+        }
 
         public ManifestAttributes Attributes => new ManifestAttributes(Element);
         public Application Application => new Application(Element.Element("application"));

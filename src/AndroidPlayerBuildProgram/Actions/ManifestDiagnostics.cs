@@ -43,7 +43,7 @@ namespace AndroidPlayerBuildProgram.Actions
         public bool Eval(Settings settings, string resultMessage, Operator op)
         {
             var conditions = settings.m_Entries.Select(e => e.Value.HasValue ? (e.Value.Value, e.Label) : Feature(e.Label)).ToArray();
-            var result = op == Operator.And ? conditions.All(c => c.Item1) : conditions.Any(c => c.Item1);
+            var result = op == Operator.And ? conditions.All(c => c.Value) : conditions.Any(c => c.Value);
             return Record(result, $"{resultMessage} ({(op == Operator.And ? "all of" : "any of")})", conditions);
         }
 
