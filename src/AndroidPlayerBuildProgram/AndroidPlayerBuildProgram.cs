@@ -1566,7 +1566,7 @@ namespace AndroidPlayerBuildProgram
             var pluginFiles = base.SetupCopyPlugin(pluginPath, pluginDest, plugin).ToArray();
             ShadowFiles.AddRange(pluginFiles.Where(p => p.FileName.StartsWith("lib_burst"))); // Dirty hack, since we know that it needs to be in `Native Libraries`
 
-            return base.SetupCopyPlugin(pluginPath, pluginDest, plugin);
+            return pluginFiles;
         }
 
         protected override string[] GetPlatformLinkXmls()
