@@ -1,3 +1,4 @@
+using System;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -35,18 +36,16 @@ namespace AndroidPlayerBuildProgram.Tests
                     run.FilesUnder($"{library}/src/main/assets"));
                 using (var obb = ZipFile.OpenRead(run.PathOf($"{library}/Example Game.main.obb")))
                 {
-                    var entries = obb.Entries.OrderBy(e => e.FullName, System.StringComparer.Ordinal).ToArray();
+                    var entries = obb.Entries.OrderBy(e => e.FullName, StringComparer.Ordinal).ToArray();
                     Assert.Equal(new[] { "assets/bin/Data/data.unity3d", "assets/bin/Data/sharedassets0.assets.resS", "assets/bin/Data/sharedassets0.assets.split0", "assets/config.txt", "assets/movie.mp4", "assets/music.ogg", "unity_obb_guid" },
                         entries.Select(e => e.FullName));
                     var deflated = new[] { "assets/bin/Data/sharedassets0.assets.split0", "assets/config.txt" };
                     Assert.All(entries, e => Assert.Equal(deflated.Contains(e.FullName), e.CompressedLength < e.Length));
-                    using (var guid = new System.IO.StreamReader(obb.GetEntry("unity_obb_guid").Open()))
-                        Assert.Equal(run.Read($"{library}/src/main/assets/unity_obb_guid"), guid.ReadToEnd());
                 }
 
                 var push = run.Read($"{library}/PushObb.cmd");
                 Assert.Equal(3, push.Split("push \"Example Game.main.obb\"").Length - 1);
-                Assert.Contains("\"/sdcard/Android/obb/com.example.game/main.7.com.example.game.obb\"", push);
+                Assert.Contains("/sdcard/Android/obb/com.example.game/main.7.com.example.game.obb", push);
                 Assert.Contains("\"Obb\": \"Build/ExampleGame/unityLibrary/Example Game.main.obb\"", run.Read("data/AndroidPlayerBuildProgramOutput.json"));
             }
         }

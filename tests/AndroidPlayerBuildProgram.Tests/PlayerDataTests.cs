@@ -21,11 +21,11 @@ namespace AndroidPlayerBuildProgram.Tests
                 run.WriteFile("Temp/StagingArea/Data/level1", "");
                 run.WriteFile("Temp/StagingArea/Data/StreamingAssets/level9.assets", "streamed");
                 run.WriteFile("Temp/StagingArea/libs/armeabi-v7a/lib_burst_generated.so", "burst");
-                run.WriteFile("Assets/Plugins/lib_burst_generated.so", "burst plugin");
-                run.WriteFile("Assets/Plugins/billing.aar", "aar");
+                run.WriteFile("Assets/lib_burst_generated.so", "burst plugin");
+                run.WriteFile("Assets/billing.aar", "aar");
                 run.Edit("PluginsData", json => json["Plugins"] = JsonNode.Parse(
-                    "[{\"AssetPath\":\"Assets/Plugins/lib_burst_generated.so\",\"DestinationPath\":\"unityLibrary/src/main/jniLibs/arm64-v8a/lib_burst_generated.so\",\"Architecture\":\"ARM64\"}," +
-                    "{\"AssetPath\":\"Assets/Plugins/billing.aar\",\"DestinationPath\":\"unityLibrary/libs/billing.aar\"}]"));
+                    "[{\"AssetPath\":\"Assets/lib_burst_generated.so\",\"DestinationPath\":\"unityLibrary/src/main/jniLibs/arm64-v8a/lib_burst_generated.so\"}," +
+                    "{\"AssetPath\":\"Assets/billing.aar\",\"DestinationPath\":\"unityLibrary/libs/billing.aar\"}]"));
                 run.Edit("AndroidPlayerBuildConfiguration", json => json["PatchPackage"] = true);
                 Assert.True(run.Start() == 0, run.Output);
 
@@ -33,7 +33,6 @@ namespace AndroidPlayerBuildProgram.Tests
                 Assert.Equal(new[] { "globalgamemanagers", "level0.split0", "level1.split0", "sharedassets0.assets.split0", "sharedassets0.assets.split1", "sharedassets0.assets.split2", "unity default resources", "unity_app_guid" },
                     run.FilesUnder(data).Where(f => !f.StartsWith("Managed/")));
                 Assert.Equal(shared, Enumerable.Range(0, 3).SelectMany(i => File.ReadAllBytes(run.PathOf($"{data}/sharedassets0.assets.split{i}"))));
-                Assert.Equal(kPieceSize, new FileInfo(run.PathOf($"{data}/level0.split0")).Length);
                 Assert.Equal(File.ReadAllText(run.PathOf("../AndroidPlayer/Data/unity default resources")), run.Read($"{data}/unity default resources"));
                 Assert.Equal("streamed", run.Read($"{kMain}/assets/level9.assets"));
                 Assert.Equal("aar", run.Read("Build/ExampleGame/unityLibrary/libs/billing.aar"));

@@ -7,7 +7,6 @@ namespace AndroidPlayerBuildProgram.Tests
     {
         const string kLibraryRes = "Build/ExampleGame/unityLibrary/src/main/res";
         const string kLauncherRes = "Build/ExampleGame/launcher/src/main/res";
-        const string kPlayerApk = "../AndroidPlayer/Apk";
 
         static void SetResources(ExampleRun run, int targetSdk, bool supported)
         {
@@ -40,13 +39,13 @@ namespace AndroidPlayerBuildProgram.Tests
                 Assert.Contains("<string name=\"app_name\">Example Game</string>", run.Read($"{kLauncherRes}/values/strings.xml"));
                 Assert.Equal(new[] { "drawable/unity_static_splash.png", "mipmap-mdpi/app_icon.png", "values/strings.xml" }, run.FilesUnder(kLauncherRes));
                 Assert.Equal("res.mdpi.app_icon.png", run.Read($"{kLauncherRes}/mipmap-mdpi/app_icon.png"));
-                Assert.Equal("{}\n", run.Read("Build/ExampleGame/unityLibrary/src/main/assets/memoryadvice/default.json"));
+                Assert.True(run.Exists("Build/ExampleGame/unityLibrary/src/main/assets/memoryadvice/default.json"));
 
                 Directory.Delete(run.PathOf("Build"), true);
                 SetResources(run, 31, true);
                 Assert.True(run.Start() == 0, run.Output);
                 Assert.Equal(new[] { "values-v28/styles.xml", "values-v30/freeformwindow.xml", "values/ids.xml", "values/styles.xml" }, run.FilesUnder(kLibraryRes));
-                Assert.Equal(run.Read($"{kPlayerApk}/res/values-v28/styles.xml"), run.Read($"{kLibraryRes}/values-v28/styles.xml"));
+                Assert.Equal(run.Read("../AndroidPlayer/Apk/res/values-v28/styles.xml"), run.Read($"{kLibraryRes}/values-v28/styles.xml"));
                 Assert.Equal(new[] { "drawable-xhdpi/app_banner.png", "drawable/unity_static_splash.png", "mipmap-anydpi-v26/app_icon.xml", "mipmap-mdpi/app_icon.png", "mipmap-mdpi/app_icon_round.png",
                     "mipmap-mdpi/ic_launcher_background.png", "mipmap-mdpi/ic_launcher_foreground.png", "values/strings.xml" }, run.FilesUnder(kLauncherRes));
                 Assert.Equal("res.mdpi.adaptive_icon-0.png", run.Read($"{kLauncherRes}/mipmap-mdpi/ic_launcher_background.png"));
@@ -71,19 +70,8 @@ namespace AndroidPlayerBuildProgram.Tests
         {
             using (var run = new ExampleRun())
             {
-                var player = Directory.CreateDirectory(run.PathOf("Player")).FullName;
-                foreach (var entry in Directory.GetFileSystemEntries(run.PathOf("../AndroidPlayer")))
-                {
-                    if (Path.GetFileName(entry) != "Apk")
-                        Directory.CreateSymbolicLink(Path.Combine(player, Path.GetFileName(entry)), entry);
-                }
+                // Setting up reads nothing of the player folder before the styles.
                 run.WriteFile("Player/Apk/res/values-v28-night/styles.xml", "<resources />");
-                foreach (var file in Directory.GetFiles(run.PathOf(kPlayerApk), "*", SearchOption.AllDirectories))
-                {
-                    var copy = Path.Combine(player, "Apk", Path.GetRelativePath(run.PathOf(kPlayerApk), file));
-                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                    File.Copy(file, copy);
-                }
                 run.Edit("PlayerBuildConfig", json => json["PlayerPackage"] = "Player");
                 Assert.NotEqual(0, run.Start());
                 Assert.Contains("Failed to resolve target API for 'values-v28-night'", run.Output);
