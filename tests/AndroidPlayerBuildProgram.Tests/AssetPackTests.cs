@@ -15,14 +15,14 @@ namespace AndroidPlayerBuildProgram.Tests
             {
                 run.Edit("AndroidPlayerBuildConfiguration", json => json["ApplicationSplitMode"] = "AssetPack");
                 Assert.True(run.Start() == 0, run.Output);
-                Assert.Equal(new[] { "bin/Data/globalgamemanagers", "bin/Data/level0.split0", "bin/Data/sharedassets0.assets.split0", "bin/Data/unity default resources", "bin/Data/unity_app_guid", "config.txt" },
+                Assert.Equal(new[] { "bin/Data/globalgamemanagers", "bin/Data/level0.split0", "bin/Data/sharedassets0.assets.split0", "bin/Data/unity default resources", "bin/Data/unity_app_guid", "config.txt", "memoryadvice/default.json" },
                     run.FilesUnder($"{kProject}/unityLibrary/src/main/assets"));
                 Assert.Contains("\"AssetType\": \"Streaming\"", run.Read("Library/Bee/artifacts/Android/AssetPacks/assets_info.json"));
                 Assert.DoesNotContain("UnityDataAssetPack", run.Read($"{kProject}/settings.gradle"));
 
                 Directory.Delete(run.PathOf(kProject), true);
                 Assert.True(run.Start() == 0, run.Output);
-                Assert.Equal(new[] { "bin/Data/globalgamemanagers", "bin/Data/level0.split0", "bin/Data/unity default resources", "bin/Data/unity_app_guid" },
+                Assert.Equal(new[] { "bin/Data/globalgamemanagers", "bin/Data/level0.split0", "bin/Data/unity default resources", "bin/Data/unity_app_guid", "memoryadvice/default.json" },
                     run.FilesUnder($"{kProject}/unityLibrary/src/main/assets"));
                 Assert.Equal(new[] { "config.txt" }, run.FilesUnder($"{kProject}/UnityStreamingAssetsPack/src/main/assets"));
                 Assert.Equal(new[] { "bin/Data/sharedassets0.assets.split0" }, run.FilesUnder($"{kProject}/UnityDataAssetPack/src/main/assets"));
