@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace AndroidPlayerBuildProgram.Tests
@@ -44,7 +45,21 @@ namespace AndroidPlayerBuildProgram.Tests
             using (var run = new ExampleRun())
             {
                 UseIl2Cpp(run, true);
+                var plugins = new JsonArray();
+                foreach (var (name, architecture) in new[] { ("libfoo32.a", "ARMv7"), ("libfoo64.a", "ARM64") })
+                {
+                    run.WriteFile($"Assets/Plugins/{name}", "!<arch>\n");
+                    plugins.Add(new JsonObject { ["AssetPath"] = $"Assets/Plugins/{name}", ["DestinationPath"] = $"unityLibrary/libs/{name}", ["Architecture"] = architecture });
+                }
+                run.Edit("PluginsData", json => json["Plugins"] = plugins);
                 Assert.True(run.Start() == 0, run.Output);
+                var gradle = run.Read("Build/ExampleGame/unityLibrary/build.gradle");
+                Assert.Contains("\"--architecture=\" + architecture,", gradle);
+                Assert.Contains("\"--configuration=\" + configuration,", gradle);
+                Assert.Contains("workingDir + \"/src/main/jniLibs/\" + abi + \"/libil2cpp.so\"", gradle);
+                Assert.Contains("\"--tool-chain-path=\" + android.ndkDirectory", gradle);
+                Assert.Contains("[abi: 'armeabi-v7a', architecture: 'ARMv7', staticLibraries: ['libfoo32.a']]", gradle);
+                Assert.Contains("[abi: 'arm64-v8a', architecture: 'ARM64', staticLibraries: ['libfoo64.a']]", gradle);
                 var project = $"{kMain}/Il2CppOutputProject";
                 Assert.Equal("// Converted from Game.dll\n", run.Read($"{project}/Source/il2cppOutput/Game.cpp"));
                 Assert.Equal(new[] { "build/deploy/il2cpp", "external/README", "il2cpp_root", "libil2cpp/il2cpp-config.h", "libmono/mono-config.h" }, run.FilesUnder($"{project}/IL2CPP"));
