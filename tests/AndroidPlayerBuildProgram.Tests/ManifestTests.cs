@@ -1,10 +1,13 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Reflection.Emit;
+using System.Reflection;
 using System.Text.Json.Nodes;
+using System;
+using AndroidPlayerBuildProgram.Actions;
+using NiceIO;
+using PlayerBuildProgramLibrary;
 using Xunit;
 
 namespace AndroidPlayerBuildProgram.Tests
@@ -154,13 +157,10 @@ namespace AndroidPlayerBuildProgram.Tests
         [Fact]
         public void AFeatureOutsideTheCheckedOnesThrows()
         {
-            var stubs = Assembly.LoadFrom(Path.Combine(ExampleRun.StubsBin, "Stubs.dll"));
-            var program = Assembly.LoadFrom(ExampleRun.StubsBin.Replace("stubs", "src") + "/AndroidPlayerBuildProgram.dll");
-            dynamic feature = Activator.CreateInstance(stubs.GetType("PlayerBuildProgramLibrary.Feature"), "UnityEngine.WebCamTexture");
-            var validator = Activator.CreateInstance(stubs.GetType("PlayerBuildProgramLibrary.FeatureValidator"), Enumerable.Repeat(feature, 1), Array.CreateInstance(stubs.GetType("NiceIO.NPath"), 0));
-            dynamic diagnostics = Activator.CreateInstance(program.GetType("AndroidPlayerBuildProgram.Actions.ManifestDiagnostics"), validator);
+            var validator = new FeatureValidator(new[] { new Feature("UnityEngine.WebCamTexture") }, new NPath[0]);
+            var diagnostics = new ManifestDiagnostics(validator);
             Assert.False(diagnostics.EvalFeatureUsage("UnityEngine.WebCamTexture", "camera"));
-            var error = Assert.ThrowsAny<Exception>(() => diagnostics.EvalFeatureUsage("UnityEngine.Microphone", "microphone"));
+            var error = Assert.Throws<Exception>(() => diagnostics.EvalFeatureUsage("UnityEngine.Microphone", "microphone"));
             Assert.Equal("Feature 'UnityEngine.Microphone' is not among the checked features", error.Message);
         }
     }
