@@ -1,10 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.Json.Nodes;
-using System;
 using AndroidPlayerBuildProgram.Actions;
 using NiceIO;
 using PlayerBuildProgramLibrary;
