@@ -26,6 +26,7 @@ namespace AndroidPlayerBuildProgram.Tests
                 Assert.True(run.Exists($"{library}/src/main/AndroidManifest.xml"));
                 var output = run.Read("data/AndroidPlayerBuildProgramOutput.json");
                 Assert.Contains("\"GradleProjectDir\": \"Build/ExampleGame\"", output);
+                Assert.Contains("\"PlayerManagedAssembliesDir\": \"Library/Bee/artifacts/Android/ManagedStripped\"", output);
                 Assert.Contains("\"Il2CppBackupFolder\": \"Build/Il2CppBackup\"", output);
             }
         }
