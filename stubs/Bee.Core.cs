@@ -33,8 +33,6 @@ namespace Bee.Core
 
         public IEnumerable<NPath> AllTargets => m_Producers.Keys;
 
-        public IReadOnlyList<NPath> Alias(string alias) => m_Aliases.TryGetValue(alias, out var files) ? files : new List<NPath>();
-
         /// <summary>
         /// Kept for the file signature scan; with no incremental cache here it changes nothing.
         /// </summary>

@@ -20,8 +20,6 @@ namespace Unity.Android.GradleProject
     {
         private readonly List<AndroidProjectFile<AndroidManifestFile>> m_Manifests = new List<AndroidProjectFile<AndroidManifestFile>>();
 
-        public IReadOnlyList<AndroidProjectFile<AndroidManifestFile>> Manifests => m_Manifests;
-
         public void AddManifest(AndroidProjectFile<AndroidManifestFile> file) => m_Manifests.Add(file);
     }
 
