@@ -63,6 +63,8 @@ namespace AndroidPlayerBuildProgram.Tests
                     j["TVCompatibility"] = true;
                     j["BannerEnabled"] = true;
                     j["FullScreenMode"] = "Windowed";
+                    j["ChromeOSInputEmulation"] = false;
+                    j["PreserveFramebufferAlpha"] = true;
                 });
                 Assert.True(run.Start() == 0, run.Output);
                 var launcher = run.Read("Build/ExampleGame/launcher/src/main/AndroidManifest.xml");
@@ -79,6 +81,8 @@ namespace AndroidPlayerBuildProgram.Tests
                 var report = run.Read("Library/Bee/artifacts/Android/Manifest/LibraryManifestDiag.txt");
                 Assert.Contains("\n    [yes] Development player\n", report);
                 Assert.Contains("Front) were added\n    [yes] Feature 'UnityEngine.WebCamTexture' is used\n", report);
+                Assert.Contains("[applied] Setting android.hardware.type.pc to false\n    [yes] Chrome OS Input Emulation was disabled\n", report);
+                Assert.DoesNotContain("$", report);
                 Assert.Contains("[not applied] android.permission.VIBRATE was added\n    [no] Feature 'UnityEngine.Handheld::Vibrate'", report);
                 Assert.Contains("[applied] @drawable/app_banner resource was set (all of)\n", run.Read("Library/Bee/artifacts/Android/Manifest/LauncherManifestDiag.txt"));
             }

@@ -358,7 +358,7 @@ namespace AndroidPlayerBuildProgram.Actions
             if (diagnostics.EvalSettingsValue(AndroidManifestConfig.GamepadSupportLevel == AndroidGamepadSupportLevel.RequiresStandardButtonsAndAxes, $"GamepadSupportLevel was set to {AndroidManifestConfig.GamepadSupportLevel}", $"{kHardwareGamepad} was added"))
                 manifest.AddUsesFeature(kHardwareGamepad, true);
             // Disabling chrome os emulation adds this
-            if (diagnostics.EvalSettingsValue(!AndroidManifestConfig.ChromeOSInputEmulation, "Chrome OS Input Emulation was enabled", $"Setting ${kHardwareTypePC} to false"))
+            if (diagnostics.EvalSettingsValue(!AndroidManifestConfig.ChromeOSInputEmulation, "Chrome OS Input Emulation was disabled", $"Setting {kHardwareTypePC} to false"))
             {
                 // The condition is true when input emulation is off, so the PC type is declared
                 // optional only in that case.
@@ -371,7 +371,7 @@ namespace AndroidPlayerBuildProgram.Actions
                 manifest.AddUsesFeature(kOrgChromiumArc, true);
             // EOQ TV
 
-            if (diagnostics.EvalSettingsValue(AndroidManifestConfig.PreserveFramebufferAlpha, "PreserveFramebufferAlpha was enabled", $"Setting theme to ${kTranslucentTheme}"))
+            if (diagnostics.EvalSettingsValue(AndroidManifestConfig.PreserveFramebufferAlpha, "PreserveFramebufferAlpha was enabled", $"Setting theme to {kTranslucentTheme}"))
                 manifest.Application.Attributes.Theme.Set(kTranslucentTheme);
 
             if (diagnostics.EvalSettingsValue(
