@@ -1,6 +1,7 @@
 // Stand-in for the Bee build system's core: an action graph that records every action with its
-// inputs and outputs while the build program sets up, then runs them all, each file's producer
-// before its users. There is no incremental cache: every run rebuilds.
+// inputs and outputs while the build program sets up, then runs the actions that make the files the
+// build asks for, each file's producer before its users. There is no incremental cache: every run
+// rebuilds, and the files an earlier run made that this run does not make are removed.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -133,18 +134,45 @@ namespace Bee.Core
         }
 
         /// <summary>
-        /// Runs every action once, in an order where the producer of each input runs first.
-        /// A failing action throws with its name and what it printed.
+        /// Runs the actions that make the requested files and the files added to aliases, once
+        /// each, the producer of each input first. Files that the previous run listed in
+        /// madeFilesList and that this run does not make are removed first. A failing action
+        /// throws with its name and what it printed.
         /// </summary>
-        public void Run()
+        public void Run(IEnumerable<NPath> requested, NPath madeFilesList)
         {
+            var order = new List<BuildAction>();
             var done = new HashSet<BuildAction>();
             var running = new HashSet<BuildAction>();
-            foreach (var action in m_Actions)
-                Run(action, done, running);
+            foreach (var file in requested.Concat(m_Aliases.Values.SelectMany(f => f)))
+            {
+                if (m_Producers.TryGetValue(file, out var producer))
+                    Order(producer, order, done, running);
+            }
+
+            var made = order.SelectMany(a => a.Targets).Select(t => t.MakeAbsolute().ToString()).ToList();
+            if (madeFilesList.FileExists())
+            {
+                foreach (var stale in File.ReadAllLines(madeFilesList.ToString()).Except(made))
+                    RemoveWithEmptiedFolders(stale);
+            }
+            madeFilesList.EnsureParentDirectoryExists();
+            File.WriteAllLines(madeFilesList.ToString(), made);
+
+            foreach (var action in order)
+            {
+                try
+                {
+                    action.Run();
+                }
+                catch (Exception e)
+                {
+                    throw new Exception($"Action '{action.Name}' failed: {e.Message}", e);
+                }
+            }
         }
 
-        private void Run(BuildAction action, HashSet<BuildAction> done, HashSet<BuildAction> running)
+        private void Order(BuildAction action, List<BuildAction> order, HashSet<BuildAction> done, HashSet<BuildAction> running)
         {
             if (done.Contains(action))
                 return;
@@ -153,18 +181,24 @@ namespace Bee.Core
             foreach (var input in action.Inputs)
             {
                 if (m_Producers.TryGetValue(input, out var producer))
-                    Run(producer, done, running);
-            }
-            try
-            {
-                action.Run();
-            }
-            catch (Exception e)
-            {
-                throw new Exception($"Action '{action.Name}' failed: {e.Message}", e);
+                    Order(producer, order, done, running);
             }
             running.Remove(action);
             done.Add(action);
+            order.Add(action);
+        }
+
+        private static void RemoveWithEmptiedFolders(string file)
+        {
+            if (!File.Exists(file))
+                return;
+            File.Delete(file);
+            var folder = Path.GetDirectoryName(file);
+            while (folder != Directory.GetCurrentDirectory() && Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
+            {
+                Directory.Delete(folder);
+                folder = Path.GetDirectoryName(folder);
+            }
         }
     }
 

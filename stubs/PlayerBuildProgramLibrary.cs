@@ -221,12 +221,11 @@ namespace PlayerBuildProgramLibrary
         }
 
         /// <summary>
-        /// Sets up the whole build, runs every action, then writes the output data.
+        /// Sets up the whole build, runs the actions that make what it asks for, then writes the output data.
         /// </summary>
         public void RunBuildProgram()
         {
-            SetupPlayerBuild().ToArray();
-            Backend.Current.Run();
+            Backend.Current.Run(SetupPlayerBuild().ToArray(), new NPath("Library/Bee/MadeFiles.txt"));
             CreateOutputData();
             m_Context.OutputData.Write(m_DataFolder);
         }

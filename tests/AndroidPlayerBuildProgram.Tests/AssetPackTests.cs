@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -20,7 +19,7 @@ namespace AndroidPlayerBuildProgram.Tests
                 Assert.Contains("\"AssetType\": \"Streaming\"", run.Read("Library/Bee/artifacts/Android/AssetPacks/assets_info.json"));
                 Assert.DoesNotContain("UnityDataAssetPack", run.Read($"{kProject}/settings.gradle"));
 
-                Directory.Delete(run.PathOf(kProject), true);
+                // Over the first start's folder: the files now in packs leave the base module.
                 Assert.True(run.Start() == 0, run.Output);
                 Assert.Equal(new[] { "bin/Data/globalgamemanagers", "bin/Data/level0.split0", "bin/Data/unity default resources", "bin/Data/unity_app_guid", "memoryadvice/default.json" },
                     run.FilesUnder($"{kProject}/unityLibrary/src/main/assets"));

@@ -23,7 +23,11 @@ namespace AndroidPlayerBuildProgram.Tests
             {
                 Il2CppTests.UseIl2Cpp(run, false);
                 run.Edit("LinkerConfig", json => json["PerformEngineStripping"] = true);
-                run.Edit("AndroidPlayerBuildConfiguration", json => json["EnableArmv9SecurityFeatures"] = true);
+                run.Edit("AndroidPlayerBuildConfiguration", json =>
+                {
+                    json["EnableArmv9SecurityFeatures"] = true;
+                    json["CreateSymbols"] = "Public";
+                });
                 Assert.True(run.Start() == 0, run.Output);
                 foreach (var abi in new[] { "armeabi-v7a", "arm64-v8a" })
                 {

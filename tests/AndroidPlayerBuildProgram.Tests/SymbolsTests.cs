@@ -43,8 +43,12 @@ namespace AndroidPlayerBuildProgram.Tests
                 Assert.Equal("libmain.dbg.so\n", run.Read($"{kSymbols}/arm64-v8a/libmain.so"));
                 Assert.Equal("debug symbols\n", run.Read($"{kSymbols}/arm64-v8a/GameAssembly.so"));
 
-                Directory.Delete(run.PathOf("Build"), true);
+                // Off: the earlier starts' symbols and zip are removed.
                 Symbols(run, "Disabled", "Assets/libgame.sym.so");
+                Assert.True(run.Start() == 0, run.Output);
+                Assert.False(Directory.Exists(run.PathOf(kSymbols)));
+                Assert.False(run.Exists("Build/symbols.zip"));
+
                 run.Edit("PlayerBuildConfig", json => json["Services"]["EnableCrashReporting"] = true);
                 Assert.True(run.Start() == 0, run.Output);
                 Assert.Equal(files, run.FilesUnder(kSymbols));
