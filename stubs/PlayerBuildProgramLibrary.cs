@@ -160,6 +160,8 @@ namespace PlayerBuildProgramLibrary
 
     public abstract class PlayerBuildProgramBase : IDisposable
     {
+        private const string kStaticLibraryExtension = ".a";
+
         protected readonly BuildProgramContext m_Context;
         protected readonly NPath m_Artifacts;
         protected readonly List<NPath> m_FeaturesCheckedList = new List<NPath>();
@@ -422,15 +424,22 @@ namespace PlayerBuildProgramLibrary
             var setup = SetupIl2Cpp(GameAssemblyName);
             var sources = setup.ConversionResult.GeneratedCode.Sources.ValuesWithoutCondition.ToArray();
             var builtNativePrograms = new Dictionary<ToolChain, BuiltNativeProgram>();
+            var plugins = m_Context.InputData.Get<PluginsData>().Plugins;
             foreach (var architecture in Architectures)
             {
                 var toolChain = GetIl2CppToolChain(setup.BuildLogic, architecture, null, null);
                 var library = m_Artifacts.Combine("il2cpp", architecture.DisplayName, $"GameAssembly{GeneratedCodeLibraryExtension}");
                 var data = Il2CppDataFor(library, architecture);
+                // The copies of this architecture's static library plugins are linked in.
+                var staticPlugins = plugins
+                    .Where(p => SupportsStaticLibraryPlugins && new NPath(p.AssetPath).HasExtension(kStaticLibraryExtension) && ParseArchitecture(p.Architecture) == architecture)
+                    .Select(p => PlayerPluginsDir.Combine(p.DestinationPath))
+                    .ToArray();
+                data.CompilationRequest.AdditionalLibraries = staticPlugins.Select(p => p.ToString()).ToArray();
                 var commandLine = string.Join("\n", setup.BuildLogic.IL2CPPCompileCppCommandLineFor(data.CompilationRequest, data.SettingsForConversionAndCompilation));
                 var sym = library.Parent.Combine("GameAssembly.sym.so");
                 var dbg = library.Parent.Combine("GameAssembly.dbg.so");
-                Backend.Current.AddAction($"IL2CPP build {architecture.DisplayName}", new[] { library, sym, dbg }, sources, () =>
+                Backend.Current.AddAction($"IL2CPP build {architecture.DisplayName}", new[] { library, sym, dbg }, sources.Concat(staticPlugins).ToArray(), () =>
                 {
                     library.WriteAllText(commandLine + "\n");
                     sym.WriteAllText("symbols\n");

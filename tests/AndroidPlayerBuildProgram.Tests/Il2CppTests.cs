@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -23,16 +24,31 @@ namespace AndroidPlayerBuildProgram.Tests
             File.Copy(typeof(Il2CppTests).Assembly.Location, run.PathOf("Temp/StagingArea/Data/Managed/Game.dll"));
         }
 
+        static void AddPlugins(ExampleRun run, params (string Name, string Architecture)[] added)
+        {
+            var plugins = new JsonArray();
+            foreach (var (name, architecture) in added)
+            {
+                run.WriteFile($"Assets/Plugins/{name}", "!<arch>\n");
+                plugins.Add(new JsonObject { ["AssetPath"] = $"Assets/Plugins/{name}", ["DestinationPath"] = $"unityLibrary/libs/{name}", ["Architecture"] = architecture });
+            }
+            run.Edit("PluginsData", json => json["Plugins"] = plugins);
+        }
+
         [Fact]
         public void ApkBuildsLibIl2CppForEachAbi()
         {
             using (var run = new ExampleRun())
             {
                 UseIl2Cpp(run, false);
+                AddPlugins(run, ("libn32.a", "ARMv7"), ("libn64.so", "ARM64"), ("libn64.a", "ARM64"));
                 Assert.True(run.Start() == 0, run.Output);
-                foreach (var (abi, architecture) in new[] { ("armeabi-v7a", "ARMv7"), ("arm64-v8a", "ARM64") })
+                foreach (var (abi, architecture, plugin) in new[] { ("armeabi-v7a", "ARMv7", "libn32.a"), ("arm64-v8a", "ARM64", "libn64.a") })
                 {
-                    Assert.Contains($"--architecture={architecture}\n", run.Read($"{kMain}/jniLibs/{abi}/libil2cpp.so"));
+                    var library = run.Read($"{kMain}/jniLibs/{abi}/libil2cpp.so");
+                    Assert.Contains($"--architecture={architecture}\n", library);
+                    // Only the architecture's own static library plugin is linked in.
+                    Assert.Equal(new[] { $"--additional-libraries=Build/ExampleGame/unityLibrary/libs/{plugin}" }, library.Split('\n').Where(l => l.StartsWith("--additional-libraries=")));
                     Assert.False(run.Exists($"{kMain}/jniLibs/{abi}/libmonobdwgc-2.0.so"));
                 }
                 Assert.Equal("Game.dll\n", run.Read($"{kMain}/assets/bin/Data/Managed/Metadata/global-metadata.dat"));
@@ -45,13 +61,7 @@ namespace AndroidPlayerBuildProgram.Tests
             using (var run = new ExampleRun())
             {
                 UseIl2Cpp(run, true);
-                var plugins = new JsonArray();
-                foreach (var (name, architecture) in new[] { ("libfoo32.a", "ARMv7"), ("libfoo64.a", "ARM64") })
-                {
-                    run.WriteFile($"Assets/Plugins/{name}", "!<arch>\n");
-                    plugins.Add(new JsonObject { ["AssetPath"] = $"Assets/Plugins/{name}", ["DestinationPath"] = $"unityLibrary/libs/{name}", ["Architecture"] = architecture });
-                }
-                run.Edit("PluginsData", json => json["Plugins"] = plugins);
+                AddPlugins(run, ("libfoo32.a", "ARMv7"), ("libfoo64.a", "ARM64"));
                 Assert.True(run.Start() == 0, run.Output);
                 var gradle = run.Read("Build/ExampleGame/unityLibrary/build.gradle");
                 Assert.Contains("\"--architecture=\" + architecture,", gradle);
