@@ -150,7 +150,8 @@ namespace Bee.Core
                     Order(producer, order, done, running);
             }
 
-            var made = order.SelectMany(a => a.Targets).Select(t => t.MakeAbsolute().ToString()).ToList();
+            // Kept relative to the project folder, so that a copy of the folder removes its own files.
+            var made = order.SelectMany(a => a.Targets).Select(t => Path.GetRelativePath(Directory.GetCurrentDirectory(), t.MakeAbsolute().ToString())).ToList();
             if (madeFilesList.FileExists())
             {
                 foreach (var stale in File.ReadAllLines(madeFilesList.ToString()).Except(made))
@@ -194,7 +195,7 @@ namespace Bee.Core
                 return;
             File.Delete(file);
             var folder = Path.GetDirectoryName(file);
-            while (folder != Directory.GetCurrentDirectory() && Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
+            while (folder != "" && Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
             {
                 Directory.Delete(folder);
                 folder = Path.GetDirectoryName(folder);
