@@ -247,7 +247,8 @@ namespace PlayerBuildProgramLibrary
             foreach (var file in dataDir.Files(true).Where(f => !f.IsChildOf(StagingManaged)))
                 nodes.AddRange(SetupPlayerDataFile(file.RelativeTo(dataDir), file));
 
-            foreach (var plugin in m_Context.InputData.Get<PluginsData>().Plugins)
+            var plugins = m_Context.InputData.Get<PluginsData>().Plugins;
+            foreach (var plugin in plugins)
                 nodes.AddRange(SetupCopyPlugin(plugin.AssetPath, PlayerPluginsDir.Combine(plugin.DestinationPath), plugin));
 
             foreach (var file in BurstPluginSourcePath.Files(true))
@@ -261,7 +262,7 @@ namespace PlayerBuildProgramLibrary
             }
             else if (!PlayerBuildConfig.GenerateIdeProject)
             {
-                nodes.AddRange(SetupIl2CppPlayer());
+                nodes.AddRange(SetupIl2CppPlayer(plugins));
             }
             return nodes;
         }
@@ -419,12 +420,11 @@ namespace PlayerBuildProgramLibrary
         /// Conversion, then one native build an architecture (the compiler stand-in writes the
         /// library with its command line, and its .sym.so and .dbg.so), deployment, and the data.
         /// </summary>
-        private IEnumerable<NPath> SetupIl2CppPlayer()
+        private IEnumerable<NPath> SetupIl2CppPlayer(Plugin[] plugins)
         {
             var setup = SetupIl2Cpp(GameAssemblyName);
             var sources = setup.ConversionResult.GeneratedCode.Sources.ValuesWithoutCondition.ToArray();
             var builtNativePrograms = new Dictionary<ToolChain, BuiltNativeProgram>();
-            var plugins = m_Context.InputData.Get<PluginsData>().Plugins;
             foreach (var architecture in Architectures)
             {
                 var toolChain = GetIl2CppToolChain(setup.BuildLogic, architecture, null, null);
