@@ -930,7 +930,7 @@ namespace AndroidPlayerBuildProgram
             foreach (var deviceType in DeviceTypes)
             {
                 var abi = AndroidTargetDeviceType.GetCorrectDeviceType(deviceType, EnableArmv9SecurityFeatures).ABI;
-                yield return CopyTool.Instance().Setup(LibrarySrcMainJniStaticLibs.Combine(abi, baseLib), VariationStaticLibsDirectory.Combine(abi, baseLib));
+                yield return CopyTool.Instance().Setup(LibrarySrcMainJniStaticLibs.Combine(deviceType.ABI, baseLib), VariationStaticLibsDirectory.Combine(abi, baseLib));
             }
         }
 
@@ -1815,8 +1815,8 @@ public class JavaPluginPreloader {
 
         private NPath VariationSymbolsDirectory => VariationDirectory.Combine("Symbols");
         /// <summary>
-        /// An exported project gets a versioned symbols zip name, for example
-        /// "Game-1.0-v7.symbols.zip". Otherwise the name is "symbols.zip".
+        /// A built package gets a versioned symbols zip name, for example
+        /// "Game-1.0-v7.symbols.zip". An exported project, which zips no symbols, gets "symbols.zip".
         /// </summary>
         private NPath SymbolsPath
         {
@@ -1825,7 +1825,7 @@ public class JavaPluginPreloader {
                 var info = AndroidConfig.GradleProjectCreateInfo;
                 var productNameWithoutExtension = DestinationPath.FileNameWithoutExtension;
 
-                if (PlayerBuildConfig.GenerateIdeProject)
+                if (!PlayerBuildConfig.GenerateIdeProject)
                     return DestinationPath.Parent.Combine($"{productNameWithoutExtension}-{info.VersionName}-v{info.VersionCode}.symbols.zip");
 
                 return DestinationPath.Parent.Combine("symbols.zip");

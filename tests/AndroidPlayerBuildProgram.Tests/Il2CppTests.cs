@@ -81,7 +81,7 @@ namespace AndroidPlayerBuildProgram.Tests
         }
 
         [Fact]
-        public void ExportFailsOnAnArgumentForOneArchitectureOnly()
+        public void Armv9ExportFailsOnTwoArchitecturesAndKeepsTheDeviceAbiOnOne()
         {
             using (var run = new ExampleRun())
             {
@@ -89,6 +89,11 @@ namespace AndroidPlayerBuildProgram.Tests
                 run.Edit("AndroidPlayerBuildConfiguration", json => json["EnableArmv9SecurityFeatures"] = true);
                 Assert.Equal(1, run.Start());
                 Assert.Contains("IL2CPP Command Line argument \"--compiler-flags=-mbranch-protection=standard\" was not used for all architectures", run.Output);
+
+                // Gradle looks for baselib.a under the device ABI.
+                run.Edit("AndroidPlayerBuildConfiguration", json => json["Architectures"] = new JsonArray("ARM64"));
+                Assert.True(run.Start() == 0, run.Output);
+                Assert.Equal(new[] { "arm64-v8a/baselib.a" }, run.FilesUnder($"{kMain}/jniStaticLibs"));
             }
         }
     }

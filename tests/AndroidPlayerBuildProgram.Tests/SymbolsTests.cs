@@ -34,9 +34,9 @@ namespace AndroidPlayerBuildProgram.Tests
                 Assert.Equal("symbols\n", run.Read($"{kSymbols}/arm64-v8a/GameAssembly.so"));
                 Assert.Equal("user\n", run.Read($"{kSymbols}/arm64-v8a/libgame.so"));
                 Assert.Contains("warning: Failed to locate 'libunity.{.sym.so,.so}' symbol in ../AndroidPlayer/Variations/il2cpp/Release/Symbols/arm64-v8a", run.Output);
-                using (var zip = ZipFile.OpenRead(run.PathOf("Build/symbols.zip")))
+                using (var zip = ZipFile.OpenRead(run.PathOf("Build/ExampleGame-1.0-v7.symbols.zip")))
                     Assert.Equal(files, zip.Entries.Select(e => e.FullName).OrderBy(e => e));
-                Assert.Contains("\"SymbolsPackage\": \"Build/symbols.zip\"", run.Read("data/AndroidPlayerBuildProgramOutput.json"));
+                Assert.Contains("\"SymbolsPackage\": \"Build/ExampleGame-1.0-v7.symbols.zip\"", run.Read("data/AndroidPlayerBuildProgramOutput.json"));
 
                 Symbols(run, "Enabled", "Assets/libgame.sym.so");
                 Assert.True(run.Start() == 0, run.Output);
@@ -47,12 +47,12 @@ namespace AndroidPlayerBuildProgram.Tests
                 Symbols(run, "Disabled", "Assets/libgame.sym.so");
                 Assert.True(run.Start() == 0, run.Output);
                 Assert.False(Directory.Exists(run.PathOf(kSymbols)));
-                Assert.False(run.Exists("Build/symbols.zip"));
+                Assert.False(run.Exists("Build/ExampleGame-1.0-v7.symbols.zip"));
 
                 run.Edit("PlayerBuildConfig", json => json["Services"]["EnableCrashReporting"] = true);
                 Assert.True(run.Start() == 0, run.Output);
                 Assert.Equal(files, run.FilesUnder(kSymbols));
-                Assert.False(run.Exists("Build/symbols.zip"));
+                Assert.False(run.Exists("Build/ExampleGame-1.0-v7.symbols.zip"));
                 Assert.Contains("\"SymbolsPackage\": null", run.Read("data/AndroidPlayerBuildProgramOutput.json"));
             }
         }
