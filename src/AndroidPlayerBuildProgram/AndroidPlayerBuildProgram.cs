@@ -424,8 +424,8 @@ namespace AndroidPlayerBuildProgram
                 var abi = deviceType.ABI;
                 var dst = LibrarySrcMain.Combine("jniLibs", abi);
 
-                var dstAbi = AndroidTargetDeviceType.GetCorrectDeviceType(deviceType, EnableArmv9SecurityFeatures).ABI;
-                NPath srcLibsDirectory = VariationLibsDirectory.Combine(dstAbi);
+                var srcAbi = AndroidTargetDeviceType.GetCorrectDeviceType(deviceType, EnableArmv9SecurityFeatures).ABI;
+                NPath srcLibsDirectory = VariationLibsDirectory.Combine(srcAbi);
                 foreach(var file in srcLibsDirectory.Files(new []{"so"}, false))
                 {
                     // When engine stripping is on, the prebuilt libunity.so is skipped, because
@@ -830,8 +830,8 @@ namespace AndroidPlayerBuildProgram
             // "<LibraryName>/".
             var root = AndroidProjectGradle.LibraryName.Length + 1;
             var generatedCode = Unity.Android.Gradle.AndroidUtils.ForwardSlashes(AndroidProjectGradle.LibrarySrcMain.Substring(root));
-            var staticLibraries = Unity.Android.Gradle.AndroidUtils.ForwardSlashes(AndroidProjectGradle.LibrarySrcMainJniLibs.Substring(root));
-            var staticStaticLibraries = Unity.Android.Gradle.AndroidUtils.ForwardSlashes(AndroidProjectGradle.LibrarySrcMainJniStaticLibs.Substring(root));
+            var jniLibs = Unity.Android.Gradle.AndroidUtils.ForwardSlashes(AndroidProjectGradle.LibrarySrcMainJniLibs.Substring(root));
+            var jniStaticLibs = Unity.Android.Gradle.AndroidUtils.ForwardSlashes(AndroidProjectGradle.LibrarySrcMainJniStaticLibs.Substring(root));
 
             var intermediateOutputPath = "workingDir + \"/build/il2cpp_\"+ abi + \"_\" + configuration";
             foreach (var pair in arguments)
@@ -863,11 +863,11 @@ namespace AndroidPlayerBuildProgram
                     }
                     else if (arg.StartsWith(IL2CppCmdArgOutputPath))
                     {
-                        arg = $"\"{IL2CppCmdArgOutputPath}\" + workingDir + \"/{staticLibraries}/\" + abi + \"/{GameAssemblyName}\"";
+                        arg = $"\"{IL2CppCmdArgOutputPath}\" + workingDir + \"/{jniLibs}/\" + abi + \"/{GameAssemblyName}\"";
                     }
                     else if (arg.StartsWith(IL2CppCmdArgBaseLibDirectory))
                     {
-                        arg = $"\"{IL2CppCmdArgBaseLibDirectory}\" + workingDir + \"/{staticStaticLibraries}/\" + abi";
+                        arg = $"\"{IL2CppCmdArgBaseLibDirectory}\" + workingDir + \"/{jniStaticLibs}/\" + abi";
                     }
                     else if (arg.StartsWith(IL2CppCmdArgBaseGenerateCppDir))
                     {
@@ -943,13 +943,13 @@ namespace AndroidPlayerBuildProgram
 
             // Static libraries are suffixed with the Android 'il2cppArchitecture', except for lib_burst_generated.a which is suffiexed with ARMV7 currently :/
             var acceptableIl2CppTargets = DeviceTypes.Select(a => a.Il2CppArchitecture).Concat(new[] { "arm32" }).ToArray();
-            var files1 = SetupIl2CppIdeCommandLine(Architectures, out var output, out var configuration);
+            var generatedSources = SetupIl2CppIdeCommandLine(Architectures, out var output, out var configuration);
             var arguments = AdjustCommandLineForGradle(output, acceptableIl2CppTargets, out var staticLibraryFileNames);
 
             // Generated C++ files keep their path relative to the IL2CPP cpp output, under
             // Il2CppOutputProject/Source/il2cppOutput.
             Func<NPath, NPath> mapPathToProject = p => $"Il2CppOutputProject/Source/il2cppOutput/{p.RelativeTo($"{base.Il2CppOutput}/cpp")}".ToNPath();
-            files.AddRange(files1.Select(p => CopyTool.Instance().Setup($"{LibrarySrcMain}/{mapPathToProject(p)}", p)));
+            files.AddRange(generatedSources.Select(p => CopyTool.Instance().Setup($"{LibrarySrcMain}/{mapPathToProject(p)}", p)));
 
             //< copy the project files
             var destinationPath = $"{LibrarySrcMain}/Il2CppOutputProject";
@@ -1015,8 +1015,8 @@ namespace AndroidPlayerBuildProgram
         {
             var abi = AndroidTargetDeviceType.GetCorrectDeviceType(deviceType, EnableArmv9SecurityFeatures).ABI;
 
-            var input = SharedLibraryArtifacts.Combine(abi);
-            var outputObjectFile = input.Combine(name + ".o");
+            var artifactsABI = SharedLibraryArtifacts.Combine(abi);
+            var outputObjectFile = artifactsABI.Combine(name + ".o");
 
             // An empty source path would produce an action without a real input, so it fails
             // early.
@@ -1051,10 +1051,10 @@ namespace AndroidPlayerBuildProgram
         {
             var abi = deviceType.ABI;
             var correctDeviceType = AndroidTargetDeviceType.GetCorrectDeviceType(deviceType, EnableArmv9SecurityFeatures);
-            var antivirusAbi = correctDeviceType.ABI;
+            var correctAbi = correctDeviceType.ABI;
 
-            var input = SharedLibraryArtifacts.Combine(abi);
-            var outputSharedObject = input.Combine("unstripped", name + ".so");
+            var artifactsABI = SharedLibraryArtifacts.Combine(abi);
+            var outputSharedObject = artifactsABI.Combine("unstripped", name + ".so");
 
             var responseBuilder = new StringBuilder();
 
@@ -1062,9 +1062,9 @@ namespace AndroidPlayerBuildProgram
             foreach (var file in inputFiles)
                 responseBuilder.AppendLine(file.InQuotes());
 
-            var responseFile = VariationStaticLibsDirectory.Combine(antivirusAbi, "link.rsp");
+            var responseFile = VariationStaticLibsDirectory.Combine(correctAbi, "link.rsp");
             responseBuilder.AppendLine(
-                PathTemplateContents(responseFile.ReadAllText(), antivirusAbi));
+                PathTemplateContents(responseFile.ReadAllText(), correctAbi));
 
             var responseFileLines = responseBuilder.ToString().Split(
                 new[] { "\r", "\n" },
@@ -1186,9 +1186,9 @@ namespace AndroidPlayerBuildProgram
                 foreach (var file in SetupRegistrationFilesForCodeStripping())
                     inputFiles.Add(SetupCompile(config, file.FileNameWithoutExtension, deviceType, file));
 
-                var correctDeviceType = AndroidTargetDeviceType.GetCorrectDeviceType(deviceType, EnableArmv9SecurityFeatures).ABI;
+                var correctAbi = AndroidTargetDeviceType.GetCorrectDeviceType(deviceType, EnableArmv9SecurityFeatures).ABI;
 
-                inputFiles.Add(VariationStaticLibsDirectory.Combine(correctDeviceType, "libunityruntime.a"));
+                inputFiles.Add(VariationStaticLibsDirectory.Combine(correctAbi, "libunityruntime.a"));
                 inputFiles.Add(VariationCommonStaticLibsDirectory.Combine(deviceType.ABI, "libunityexternal.a"));
                 var unstripped = SetupLink(config, libunity, deviceType, inputFiles);
                 foreach(var finalFile in SetupStrip(config, libunity, deviceType, unstripped))
