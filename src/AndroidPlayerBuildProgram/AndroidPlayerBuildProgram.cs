@@ -953,8 +953,7 @@ namespace AndroidPlayerBuildProgram
 
             //< copy the project files
             var destinationPath = $"{LibrarySrcMain}/Il2CppOutputProject";
-            var files2 = base.SetupCopyIl2CppContentsForIDEProject(destinationPath, "build", "external", "libil2cpp", "libmono");
-            files.AddRange((IEnumerable<NPath>) files2);
+            files.AddRange(base.SetupCopyIl2CppContentsForIDEProject(destinationPath, "build", "external", "libil2cpp", "libmono"));
 
             //< copy the il2cpp_root into the IL2CPP directory of the project
             const string il2cppRootDirName = "il2cpp_root";

@@ -157,7 +157,7 @@ namespace AndroidPlayerBuildProgram.Actions
             // Both manifests are patched in memory before anything is written, so a throw here
             // leaves no partial output files.
             PatchLauncherManifest(launcherManifest.Manifest, diagnostics);
-            PatchLibraryManifest((libraryManifest).Manifest, libDiagnostics);
+            PatchLibraryManifest(libraryManifest.Manifest, libDiagnostics);
 
             var launcherDestPath = GradleProjectPath.Combine(AndroidManifestConfig.LauncherManifestPath);
             var libraryDestPath = GradleProjectPath.Combine(AndroidManifestConfig.LibraryManifestPath);
@@ -347,7 +347,7 @@ namespace AndroidPlayerBuildProgram.Actions
             }
             // EOQ Android TV
 
-            if (diagnostics.EvalSettingsValue((uint)AndroidManifestConfig.TextureSupport != 0, "TextureSupport was not set to generic", "supports-gl-texture elements added"))
+            if (diagnostics.EvalSettingsValue(AndroidManifestConfig.TextureSupport != AndroidTextureSupport.Generic, "TextureSupport was not set to generic", "supports-gl-texture elements added"))
                 CreateSupportsTextureElem(manifest, AndroidManifestConfig.TextureSupport);
 
             // Setting the gamepad support level adds a features
