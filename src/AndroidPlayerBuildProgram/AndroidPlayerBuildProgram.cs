@@ -265,7 +265,7 @@ namespace AndroidPlayerBuildProgram
         /// </summary>
         private IEnumerable<NPath> CopyFreeFormWindowForChromeOSInitialLaunchSize(NPath srcAPKResources)
         {
-            if (AndroidConfig.GradleResourcesInformation.TargetSDKVersion < 30)
+            if (AndroidConfig.GradleResourcesInformation.TargetSDKVersion < API.R__30)
             {
                 yield break;
             }

@@ -252,7 +252,7 @@ namespace AndroidPlayerBuildProgram.Actions
             var configChanges = AndroidConfigChanges.ToList();
             // "density" is appended only when the target SDK is above 23. Lower targets keep the
             // base list unchanged.
-            if (AndroidManifestConfig.TargetSDKVersion > 23)
+            if (AndroidManifestConfig.TargetSDKVersion > API.M__23)
                 configChanges.Add("density");
 
             var orientationAttr = GetOrientationAttr();
@@ -427,7 +427,7 @@ namespace AndroidPlayerBuildProgram.Actions
             AddGLESVersion(manifest, requiredGLESVersion);
 
             // Inject openglesAPE
-            if (diagnostics.EvalSettingsValue(requiredGLESVersion == "0x00030001" && AndroidManifestConfig.OpenGLRequireES31AEP, $"GLES version is set to {requiredGLESVersion} and PlayerSettings.openGLRequireES31AEP was true", $"{kHardwareOpenGLESAep} was added"))
+            if (diagnostics.EvalSettingsValue(requiredGLESVersion == OPENGL_ES_VERSION._3_1 && AndroidManifestConfig.OpenGLRequireES31AEP, $"GLES version is set to {requiredGLESVersion} and PlayerSettings.openGLRequireES31AEP was true", $"{kHardwareOpenGLESAep} was added"))
                 manifest.AddUsesFeature(kHardwareOpenGLESAep, true);
 
             // Inject vulkan capability
@@ -631,7 +631,7 @@ namespace AndroidPlayerBuildProgram.Actions
 
             // Vibrate
             if (diagnostics.EvalFeatureUsage("UnityEngine.Handheld::Vibrate", $"{kPermissionVibrate} was added"))
-                manifest.AddUsesPermission("android.permission.VIBRATE");
+                manifest.AddUsesPermission(kPermissionVibrate);
 
             // Access network state
             if (diagnostics.EvalFeatureUsage("UnityEngine.Application::get_internetReachability", $"{kPermissionAccessNetworkState} was added"))
