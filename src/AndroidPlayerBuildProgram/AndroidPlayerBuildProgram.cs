@@ -435,7 +435,7 @@ namespace AndroidPlayerBuildProgram
                         stripEngineCode) &&
                         file.FileName.Equals("libunity.so", StringComparison.OrdinalIgnoreCase))
                     {
-                        continue; // Skip copy libunity.so if stripping IL2CPP Engine code since that version contains snot stripped out.
+                        continue; // Skip copy libunity.so if stripping IL2CPP Engine code since that version is not stripped.
                     }
 
                     var finalFile = FilesHelper.SetupCopyFile(dst.Combine(file.FileName), file);
@@ -485,7 +485,7 @@ namespace AndroidPlayerBuildProgram
             yield return GuidGenerator.Setup(dst: $"{PlayerDataDir}/{name}", inputFiles: m_AppGuidInputFiles);
         }
 
-        #region Asset Pack distrubution
+        #region Asset Pack distribution
 
         NPath AssetPackInformation
         {
@@ -1200,7 +1200,7 @@ namespace AndroidPlayerBuildProgram
 
         #endregion
 
-        #region Constants
+        #region OBB
 
         private class ObbArchiveFile
         {
